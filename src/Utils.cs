@@ -37,12 +37,12 @@ namespace dradaVex
                 }
             }
 
-            string value(string key) => config.TryGetValue(key, out string v) ? v : "";
-            m_strModem = value("Modem");
-            m_strIEEE1394 = value("IEEE1394");
-            m_strPCMCIA = value("PCMCIA");
-            m_strCOMPort = value("COMPort");
-            m_strInfrared = value("Infrared");
+            string GetValue(string key) => config.TryGetValue(key, out string v) ? v : "";
+            m_strModem = GetValue("Modem");
+            m_strIEEE1394 = GetValue("IEEE1394");
+            m_strPCMCIA = GetValue("PCMCIA");
+            m_strCOMPort = GetValue("COMPort");
+            m_strInfrared = GetValue("Infrared");
         }
 
         /// <summary>
