@@ -46,7 +46,7 @@ namespace dradaVex
             aDevdata = new SP_DEVINFO_DATA();
         }
 
-        public string DeviceName { get; set; }
+        public string DeviceName { get => sDeviceName; set => sDeviceName = value; }
 
         protected string sDeviceName;
         protected string sDeviceFriendlyName;
@@ -56,14 +56,14 @@ namespace dradaVex
         protected DeviceStatus eStatus;
         protected SP_DEVINFO_DATA aDevdata;
 
-        public string DeviceClassGUID { get; set; }
+        public string DeviceClassGUID { get => sDeviceClassGUID; set => sDeviceClassGUID = value; }
 
-        public DeviceStatus Status { get; set; }
+        public DeviceStatus Status { get => eStatus; set => eStatus = value; }
 
-        public string DeviceFriendlyName { get; set; }
+        public string DeviceFriendlyName { get => sDeviceFriendlyName; set => sDeviceFriendlyName = value; }
 
-        public string HardwareId { get; set; }
+        public string HardwareId { get => sHardwareId; set => sHardwareId = value; }
 
-        public string DeviceInterface { get; set; }
+        public string DeviceInterface { get => sDeviceInterface; set => sDeviceInterface = value; }
     }
 }

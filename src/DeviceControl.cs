@@ -267,9 +267,12 @@ namespace dradaVex
                     return true;
                 }
             }
+            else
+            {
+                // Any other policy value changes nothing and logs nothing.
+                return true;
+            }
 
-            // Any other policy value, or an Unknown current state, leaves newStatus at Unknown, so
-            // neither branch below runs but the success event is still logged.
             bool bResult = true;
             try
             {

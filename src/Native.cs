@@ -121,6 +121,9 @@ namespace dradaVex
             public Int32 dbcc_size;       /* size of this structure */
             public Int32 dbcc_devicetype;    /* DBT_DEVTYP_HANDLE */
             public Int32 dbcc_reserved;
+            public Guid dbcc_classguid;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255)]
+            public string dbcc_name;
         }
 
         /// <summary>
@@ -138,7 +141,7 @@ namespace dradaVex
             public IntPtr FileQueue;
             public IntPtr ClassInstallReserved;
             public int Reserved;
-            [MarshalAs(UnmanagedType.LPTStr)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string DriverPath;
         }
 
@@ -277,7 +280,7 @@ namespace dradaVex
             public IntPtr dbch_handle;
             public IntPtr dbch_hdevnotify;
             public Guid dbch_eventguid;
-            public long dbch_nameoffset;
+            public int dbch_nameoffset;
             public byte dbch_data;
             public byte dbch_data1;
         }

@@ -22,7 +22,7 @@
 
 typedef struct { unsigned int data1; unsigned short data2, data3; unsigned char data4[8]; } GUID;
 typedef struct { unsigned int cbSize; GUID ClassGuid; unsigned int DevInst; void *Reserved; } SP_DEVINFO_DATA;
-typedef struct { int dbcc_size, dbcc_devicetype, dbcc_reserved; } DEV_BROADCAST_DEVICEINTERFACE;
+typedef struct { int dbcc_size, dbcc_devicetype, dbcc_reserved; GUID dbcc_classguid; char dbcc_name[1]; } DEV_BROADCAST_DEVICEINTERFACE;
 
 /* fields: 0 class GUID, 1 description, 2 friendly name, 3 hardware ID */
 typedef struct { char field[4][FIELD_LEN]; unsigned int status; } device;
@@ -135,7 +135,7 @@ int CM_Enable_DevNode(unsigned int devInst, unsigned int flags)
 /* Notifications are only registered: device changes reach the window as WM_DEVICECHANGE sent to it. */
 void *RegisterDeviceNotification(void *recipient, const DEV_BROADCAST_DEVICEINTERFACE *filter, unsigned int flags)
 {
-    if (!recipient || filter->dbcc_size != sizeof *filter || filter->dbcc_devicetype != 5) return NULL;
+    if (!recipient || filter->dbcc_size < (int)sizeof *filter || filter->dbcc_devicetype != 5) return NULL;
     return malloc(1);
 }
 

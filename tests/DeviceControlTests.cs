@@ -98,6 +98,7 @@ namespace dradaVex.Tests
             using (Form1 form = new Form1())
             {
                 form.Show();
+                Assert.NotEqual(IntPtr.Zero, typeof(Form1).GetField("m_hDeviceNotify", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form));
             }
 
             Assert.Equal(DISABLED, Status("modem"));
@@ -172,6 +173,15 @@ namespace dradaVex.Tests
 
             Assert.Equal(Native.DN_STARTED, Status("com"));
             Assert.Empty(Log());
+        }
+
+        [Fact]
+        public void DeviceInfoPropertiesReadTheValuesItWasBuiltWith()
+        {
+            DEVICE_INFO info = new DEVICE_INFO("COM1", "Communications Port (COM1)", "com", "port", DeviceStatus.Disabled, new Native.SP_DEVINFO_DATA());
+
+            Assert.Equal(new object[] { "COM1", "Communications Port (COM1)", "com", "port", DeviceStatus.Disabled }, new object[] { info.DeviceName, info.DeviceFriendlyName, info.HardwareId, info.DeviceInterface, info.Status });
+            Assert.Equal("", new DEVICE_INFO().DeviceClassGUID);
         }
 
         [Fact]
