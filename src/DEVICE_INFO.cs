@@ -3,8 +3,8 @@ using static dradaVex.Native;
 namespace dradaVex
 {
     /// <summary>
-    /// The protected fields and the public auto-properties are separate storage, so values set
-    /// through the constructors are not visible through the properties.
+    /// Each public property reads and writes its protected field, so values set through either
+    /// constructor read back through the properties.
     /// </summary>
     public class DEVICE_INFO
     {
