@@ -177,7 +177,7 @@ namespace dradaVex
                         // Bit 0x8 is DN_STARTED, so a device counts as enabled only when it is
                         // currently started; if the status call fails the state stays Unknown and
                         // changeDeviceStatus will not act on it.
-                        devStatus = (status & 0x00000008) > 0 ? DeviceStatus.Enabled : DeviceStatus.Disabled;
+                        devStatus = (status & Native.DN_STARTED) > 0 ? DeviceStatus.Enabled : DeviceStatus.Disabled;
                     }
 
                     /// 검색할 장치의 디바이스 클래스의 GUID 가 포함됨(모뎀, 무선, IEEE 1394, PCMCIA, COM Port, 적외선)

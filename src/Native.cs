@@ -81,8 +81,7 @@ namespace dradaVex
         public const int DN_DRIVER_LOADED = 0x00000002;   // Has Register_Device_Driver
         public const int DN_ENUM_LOADED = 0x00000004;     // Has Register_Enumerator
         /// <summary>
-        /// DeviceControl checks this bit with the literal 0x8 to decide whether a device is
-        /// enabled.
+        /// DeviceControl checks this bit to decide whether a device is enabled.
         /// </summary>
         public const int DN_STARTED = 0x00000008;         // Is currently configured
         public const int DN_MANUAL = 0x00000010;          // Manually installed
