@@ -181,7 +181,7 @@ namespace dradaVex
                     }
 
                     /// 검색할 장치의 디바이스 클래스의 GUID 가 포함됨(모뎀, 무선, IEEE 1394, PCMCIA, COM Port, 적외선)
-                    if (deviceClass.Equals(DEVICECLASS["MODEM"].ToString()) || deviceClass.Equals(DEVICECLASS["NET"].ToString()))
+                    if (deviceClass.Equals(DEVICECLASS["MODEM"]) || deviceClass.Equals(DEVICECLASS["NET"]))
                     {
                         // Within the modem and network classes only devices whose friendly name
                         // contains "802.11" are touched, so wired adapters and other modems are
@@ -193,15 +193,15 @@ namespace dradaVex
                             changeDeviceStatus(deviceInfoSet, aDevData, "모뎀 장치", devStatus, Utils.m_strModem);
                         }
                     }
-                    else if (deviceClass.Equals(DEVICECLASS["IEEE 1394"].ToString()))
+                    else if (deviceClass.Equals(DEVICECLASS["IEEE 1394"]))
                     {
                         changeDeviceStatus(deviceInfoSet, aDevData, "IEEE 1394", devStatus, Utils.m_strIEEE1394);
                     }
-                    else if (deviceClass.Equals(DEVICECLASS["PCMCIA"].ToString()))
+                    else if (deviceClass.Equals(DEVICECLASS["PCMCIA"]))
                     {
                         changeDeviceStatus(deviceInfoSet, aDevData, "PCMCIA", devStatus, Utils.m_strPCMCIA);
                     }
-                    else if (deviceClass.Equals(DEVICECLASS["Ports (COM & LPT ports)"].ToString()))
+                    else if (deviceClass.Equals(DEVICECLASS["Ports (COM & LPT ports)"]))
                     {
                         // Only names containing "COM" are handled, leaving LPT printer ports in
                         // the same class unchanged; the match is case-sensitive.
@@ -210,7 +210,7 @@ namespace dradaVex
                             changeDeviceStatus(deviceInfoSet, aDevData, "COM 포트", devStatus, Utils.m_strCOMPort);
                         }
                     }
-                    else if (deviceClass.Equals(DEVICECLASS["Infrared(IrDA Devices)"].ToString()))
+                    else if (deviceClass.Equals(DEVICECLASS["Infrared(IrDA Devices)"]))
                     {
                         changeDeviceStatus(deviceInfoSet, aDevData, "적외선", devStatus, Utils.m_strInfrared);
                     }
@@ -273,7 +273,6 @@ namespace dradaVex
                 return true;
             }
 
-            bool bResult = true;
             try
             {
                 Trace.WriteLine($"[DEBUG] {strDeviceName} 상태 변경 시작: {newStatusAction}");
@@ -313,7 +312,7 @@ namespace dradaVex
             // action taken.
             Utils.SetwizMEventLog($"B4001관리자 - {strDeviceName} {newStatusAction} 정책");
             Trace.WriteLine("[draviNorDevice] Succeed to " + strDeviceName + " " + newStatusAction + " 정책");
-            return bResult;
+            return true;
         }
     }
 }
