@@ -79,7 +79,7 @@ namespace dradaVex
                     /// </summary>
                     StringBuilder sClass = new StringBuilder(Native.MAX_DEV_LEN);
                     StringBuilder sDevDesc = new StringBuilder(Native.MAX_DEV_LEN);
-                    StringBuilder sFrienlyName = new StringBuilder(Native.MAX_DEV_LEN);
+                    StringBuilder sFriendlyName = new StringBuilder(Native.MAX_DEV_LEN);
                     StringBuilder sHid = new StringBuilder(Native.MAX_DEV_LEN);
 
                     uint iType;
@@ -104,11 +104,11 @@ namespace dradaVex
                                                                 ref aDevData,
                                                                 Native.SPDRP_FRIENDLYNAME,
                                                                 out iType,
-                                                                sFrienlyName,
+                                                                sFriendlyName,
                                                                 Native.MAX_DEV_LEN,
                                                                 out nReqSize))
                     {
-                        sFrienlyName.Append("No Friendly Name");
+                        sFriendlyName.Append("No Friendly Name");
                     }
 
                     /// <summary>
@@ -163,7 +163,7 @@ namespace dradaVex
                     Trace.WriteLine($"[draviNorDevice] 장치 {record + 1}:");
                     Trace.WriteLine($"  📌 장치 유형 : {deviceCategory}");
                     Trace.WriteLine($"  📌 장치 설명 : {sDevDesc}");
-                    Trace.WriteLine($"  🔹 친숙한 이름 : {sFrienlyName}");
+                    Trace.WriteLine($"  🔹 친숙한 이름 : {sFriendlyName}");
                     Trace.WriteLine($"  🔹 하드웨어 ID : {sHid}");
                     Trace.WriteLine($"  🔹 클래스 GUID : {deviceClass}");
                     Trace.WriteLine("--------------------------------------");
@@ -186,7 +186,7 @@ namespace dradaVex
                         // Within the modem and network classes only devices whose friendly name
                         // contains "802.11" are touched, so wired adapters and other modems are
                         // left as they are.
-                        if (sFrienlyName.ToString().Contains("802.11"))
+                        if (sFriendlyName.ToString().Contains("802.11"))
                         {
                             // The modem policy value governs these 802.11 adapters, which is why
                             // the "NET" class shares this branch.
@@ -205,7 +205,7 @@ namespace dradaVex
                     {
                         // Only names containing "COM" are handled, leaving LPT printer ports in
                         // the same class unchanged; the match is case-sensitive.
-                        if (sFrienlyName.ToString().Contains("COM"))
+                        if (sFriendlyName.ToString().Contains("COM"))
                         {
                             changeDeviceStatus(deviceInfoSet, aDevData, "COM 포트", devStatus, Utils.m_strCOMPort);
                         }
