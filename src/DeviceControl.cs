@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Diagnostics;
-using System.Reflection.Emit;
 using System.Text.RegularExpressions;
-using System.Security.Permissions;
 
 namespace dradaVex
 {
