@@ -117,7 +117,7 @@ namespace dradaVex
             /// RegisterDeviceNotification.
             /// </summary>
             public Int32 dbcc_size;       /* size of this structure */
-            public Int32 dbcc_devicetype;    /* DBT_DEVTYP_HANDLE */
+            public Int32 dbcc_devicetype;    /* DBT_DEVTYP_DEVICEINTERFACE */
             public Int32 dbcc_reserved;
             public Guid dbcc_classguid;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 255)]
